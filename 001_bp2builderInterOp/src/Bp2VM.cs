@@ -378,7 +378,7 @@ namespace bp2builder.InterOp
             if (_errorPrinter != null)
                 pErrPrinter = _errorPrinter.NativePrinter;
 
-            // Native faults and marshalling errors are reported through ErrorPrinter and turned
+            // Native faults and marshalling errors are reported through ErrorPrinter, when set, and turned
             // into a false result instead of propagating.
             try
             {
@@ -394,12 +394,14 @@ namespace bp2builder.InterOp
             }
             catch (AccessViolationException e)
             {
-                ErrorPrinter.DoPrint(e.Message);
+                if (ErrorPrinter != null)
+                    ErrorPrinter.DoPrint(e.Message);
             }
             catch (Exception e)
 
             {
-                ErrorPrinter.DoPrint(e.Message);
+                if (ErrorPrinter != null)
+                    ErrorPrinter.DoPrint(e.Message);
             }
             return false;
         }
