@@ -42,42 +42,42 @@ namespace bp2builder.InterOp
 
         private string _predefinedSymbols = "";
 
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_CreateVM")]
+        [DllImport(dllname, EntryPoint = "Bpp_CreateVM")]
         private static extern IntPtr CreateVM(IntPtr pPrinter);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_ReleaseVM")]
+        [DllImport(dllname, EntryPoint = "Bpp_ReleaseVM")]
         private static extern bool ReleaseVM(IntPtr pVM);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_ClearPredefinedSymbols")]
+        [DllImport(dllname, EntryPoint = "Bpp_ClearPredefinedSymbols")]
         private static extern void BppClearPredefinedSymbols(IntPtr pVM);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_AddPredefinedSymbolW", CharSet = CharSet.Unicode)]
+        [DllImport(dllname, EntryPoint = "Bpp_AddPredefinedSymbolW", CharSet = CharSet.Unicode)]
         private static extern bool BppAddPredefinedSymbol(IntPtr pVM, 
             string pcszSymbolName,
             string pcszSymbolValue);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_CompileFileW", CharSet = CharSet.Unicode)]
+        [DllImport(dllname, EntryPoint = "Bpp_CompileFileW", CharSet = CharSet.Unicode)]
         private static extern bool BppCompileFile(IntPtr pVM, 
             string pcszFileName,
             bool bShowInfo, bool bDecode, 
             IntPtr pErrPrinter, IntPtr pDbgPrinter);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_CompileTextW", CharSet = CharSet.Unicode)]
+        [DllImport(dllname, EntryPoint = "Bpp_CompileTextW", CharSet = CharSet.Unicode)]
         private static extern bool BppCompileText(IntPtr pVM,
             string pcszSrc,
             bool bShowInfo, bool bDecode,
             IntPtr pErrPrinter, IntPtr pDbgPrinter);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_ExecuteW", CharSet = CharSet.Unicode)]
+        [DllImport(dllname, EntryPoint = "Bpp_ExecuteW", CharSet = CharSet.Unicode)]
         private static extern bool BppExecute(IntPtr pVM, 
             string pcszFuncName,
             int iArgc,
             [In, Out]
             string[] ppcszArgv, bool bTrace, 
             IntPtr pErrPrinter, IntPtr pDbgPrinter);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_WriteModuleW", CharSet = CharSet.Unicode)]
+        [DllImport(dllname, EntryPoint = "Bpp_WriteModuleW", CharSet = CharSet.Unicode)]
         private static extern bool BppWriteModule(IntPtr pVM,
             string pcszFileName);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_ReadModuleW", CharSet = CharSet.Unicode)]
+        [DllImport(dllname, EntryPoint = "Bpp_ReadModuleW", CharSet = CharSet.Unicode)]
         private static extern bool BppReadModule(IntPtr pVM,
             string pcszFileName);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_GetIntResult")]
+        [DllImport(dllname, EntryPoint = "Bpp_GetIntResult")]
         private static extern int BppGetIntResult(IntPtr pVM);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_Reinit")]
+        [DllImport(dllname, EntryPoint = "Bpp_Reinit")]
         private static extern void BppReinit(IntPtr pVM);
 
         public delegate bool DbgWaitDelegate(IntPtr pVM);
@@ -86,27 +86,27 @@ namespace bp2builder.InterOp
             IntPtr pcszFName, int lineNumber);
 
 
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_SetDbgWaitProc")]
+        [DllImport(dllname, EntryPoint = "Bpp_SetDbgWaitProc")]
         private static extern IntPtr BppSetDbgWaitProc(IntPtr pVM, DbgWaitDelegate dbgWaitProc);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_SetBreakRequestProc")]
+        [DllImport(dllname, EntryPoint = "Bpp_SetBreakRequestProc")]
         private static extern IntPtr BppSetBreakRequestProc(IntPtr pVM, BreakRequestDelegate dbgWaitProc);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_SetLineChangedProc")]
+        [DllImport(dllname, EntryPoint = "Bpp_SetLineChangedProc")]
         private static extern IntPtr BppSetLineChangedProc(IntPtr pVM,
             LineChangedDelegate lineChangedProc);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_SetCurrentInput")]
+        [DllImport(dllname, EntryPoint = "Bpp_SetCurrentInput")]
         private static extern IntPtr BppSetCurrentInput(IntPtr pVM, IntPtr pInput);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_SetGenerateLineInfo")]
+        [DllImport(dllname, EntryPoint = "Bpp_SetGenerateLineInfo")]
         private static extern void BppSetGenerateLineInfo(IntPtr pVM, bool bGenInfo);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_SetGenerateLocalVarInfo")]
+        [DllImport(dllname, EntryPoint = "Bpp_SetGenerateLocalVarInfo")]
         private static extern void BppSetGenerateLocalVarInfo(IntPtr pVM, bool bGenInfo);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_GetEnvW", CharSet = CharSet.Unicode)]
+        [DllImport(dllname, EntryPoint = "Bpp_GetEnvW", CharSet = CharSet.Unicode)]
         [return: MarshalAs(UnmanagedType.LPWStr)]
         private static extern string BppGetEnv(string pcszName);
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_SetEnvW", CharSet = CharSet.Unicode)]
+        [DllImport(dllname, EntryPoint = "Bpp_SetEnvW", CharSet = CharSet.Unicode)]
         private static extern void BppSetEnv(string pcszName,
             string pcszValue);
 
-        [DllImport("bpplib_64.dll", EntryPoint = "Bpp_Cancel")]
+        [DllImport(dllname, EntryPoint = "Bpp_Cancel")]
         private static extern void BppCancel(IntPtr pVM);
 
         private const string dllname = "bpplib_64.dll";
