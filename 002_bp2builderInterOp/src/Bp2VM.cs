@@ -132,7 +132,7 @@ namespace bp2builder.InterOp
         /// </summary>
         public Bp2VM(Bp2Printer printer)
         {
-            IntPtr pPrinter = new IntPtr(0);
+            IntPtr pPrinter = IntPtr.Zero;
 
             _defaultPrinter = printer;
 
@@ -156,13 +156,13 @@ namespace bp2builder.InterOp
         public bool CompileFile(string fileName)
         {
             // A null debug or error printer is passed to native code as a zero pointer.
-            IntPtr pDbgPrinter = new IntPtr(0); ;
+            IntPtr pDbgPrinter = IntPtr.Zero;
             if (_debugPrinter != null)
             {
                 pDbgPrinter = _debugPrinter.NativePrinter;
             }
 
-            IntPtr pErrPrinter = new IntPtr(0);
+            IntPtr pErrPrinter = IntPtr.Zero;
             if (_errorPrinter != null)
             {
                 pErrPrinter = _errorPrinter.NativePrinter;
@@ -182,13 +182,13 @@ namespace bp2builder.InterOp
 
         public bool CompileText(string src)
         {
-            IntPtr pDbgPrinter = new IntPtr(0); ;
+            IntPtr pDbgPrinter = IntPtr.Zero;
             if (_debugPrinter != null)
             {
                 pDbgPrinter = _debugPrinter.NativePrinter;
             }
 
-            IntPtr pErrPrinter = new IntPtr(0);
+            IntPtr pErrPrinter = IntPtr.Zero;
             if (_errorPrinter != null)
             {
                 pErrPrinter = _errorPrinter.NativePrinter;
@@ -222,13 +222,13 @@ namespace bp2builder.InterOp
                 argc = args.Length;
             }
 
-            IntPtr pDbgPrinter = new IntPtr(0); ;
+            IntPtr pDbgPrinter = IntPtr.Zero;
             if (_debugPrinter != null)
             {
                 pDbgPrinter = _debugPrinter.NativePrinter;
             }
 
-            IntPtr pErrPrinter = new IntPtr(0);
+            IntPtr pErrPrinter = IntPtr.Zero;
             if (_errorPrinter != null)
             {
                 pErrPrinter = _errorPrinter.NativePrinter;
