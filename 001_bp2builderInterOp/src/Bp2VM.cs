@@ -140,7 +140,7 @@ namespace bp2builder.InterOp
         extern static IntPtr
         BppSetBreakRequestProc(
             IntPtr pVM,
-            BreakRequestDelegate dbgWaitProc
+            BreakRequestDelegate breakRequestProc
         );
 
         [DllImport(dllname,

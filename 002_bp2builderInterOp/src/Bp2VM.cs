@@ -89,7 +89,7 @@ namespace bp2builder.InterOp
         [DllImport(dllname, EntryPoint = "Bpp_SetDbgWaitProc")]
         private static extern IntPtr BppSetDbgWaitProc(IntPtr pVM, DbgWaitDelegate dbgWaitProc);
         [DllImport(dllname, EntryPoint = "Bpp_SetBreakRequestProc")]
-        private static extern IntPtr BppSetBreakRequestProc(IntPtr pVM, BreakRequestDelegate dbgWaitProc);
+        private static extern IntPtr BppSetBreakRequestProc(IntPtr pVM, BreakRequestDelegate breakRequestProc);
         [DllImport(dllname, EntryPoint = "Bpp_SetLineChangedProc")]
         private static extern IntPtr BppSetLineChangedProc(IntPtr pVM,
             LineChangedDelegate lineChangedProc);
