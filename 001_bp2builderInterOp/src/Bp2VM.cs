@@ -285,9 +285,7 @@ namespace bp2builder.InterOp
                     name = name.Substring(0, iEq).Trim();
                 }
 
-                // A line of only spaces trims to an empty name and is skipped; "   =v" is not,
-                // since its '=' sits past index zero and "v" is kept with an empty name that this
-                // check then skips.
+                // A line of only spaces trims to an empty name and is skipped.
                 if (name.Length == 0)
                     continue;
 
