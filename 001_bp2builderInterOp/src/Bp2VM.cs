@@ -396,7 +396,6 @@ namespace bp2builder.InterOp
                     ErrorPrinter.DoPrint(e.Message);
             }
             catch (Exception e)
-
             {
                 if (ErrorPrinter != null)
                     ErrorPrinter.DoPrint(e.Message);
